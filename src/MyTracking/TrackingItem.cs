@@ -405,7 +405,7 @@ public delegate void TrackingUpdateHandler();
             }
         }
         public static void Insert(string pieceid, int furnaceno, int furnaceside)
-        {}
+        { InsertEntrySide(furnaceno, furnaceside, pieceid); }
         public static void InsertEntrySide(int furnaceno, int furnaceside, string pieceid)
         {
             // The item rotated into the first slot is overwritten below, so the piece from the
@@ -425,10 +425,11 @@ public delegate void TrackingUpdateHandler();
         public static void DeleteExitSide(int furnaceno, int furnaceside)
         {
             List<TrackingItem>  trackinglist = GetTrackList();
-            // No match gives -1 and throws. Unlike Delete, DIMENSIONS is left as it was.
+            // No match gives -1 and throws.
             int index = trackinglist.FindLastIndex(x => x.TRK_AREA_N == furnaceno && x.Side == furnaceside);
             trackinglist[index].PIECE_ID = "";
             trackinglist[index].Side = 0;
+            trackinglist[index].DIMENSIONS = "xx";
             SaveTracking(trackinglist);
         }
     }
