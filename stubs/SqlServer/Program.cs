@@ -43,15 +43,14 @@ void Serve(NetworkStream stream)
                 reply.Write([15, 0, 0, 0]);
                 Done(reply, 0, 0, 0);
             }
-            else if (type == 0x01)
-                RunBatch(reply, Encoding.Unicode.GetString(message, BitConverter.ToInt32(message), message.Length - BitConverter.ToInt32(message)));
+            else if (type == 0x01) // SQL batch: ALL_HEADERS, then the text
+                RunBatch(reply, Encoding.Unicode.GetString(message[BitConverter.ToInt32(message)..]));
             else
                 continue;
             WriteMessage(stream, reply.ToArray());
         }
     }
-    catch (EndOfStreamException) { }
-    catch (IOException) { }
+    catch (IOException) { } // the client closed the connection
 }
 
 void RunBatch(MemoryStream reply, string sql)
