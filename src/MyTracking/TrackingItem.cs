@@ -168,19 +168,19 @@ public delegate void TrackingUpdateHandler();
 
         public static List<TrackingItem> LoadFromFile()
         {
-            StreamReader stream = new StreamReader("c:/Tracking/FurnaceTracking.trk");
-            List<TrackingItem> list = JsonConvert.DeserializeObject<List<TrackingItem>>(stream.ReadToEnd());
-            stream.Close();
-            return list;
+            using (StreamReader stream = new StreamReader("c:/Tracking/FurnaceTracking.trk"))
+            {
+                return JsonConvert.DeserializeObject<List<TrackingItem>>(stream.ReadToEnd());
+            }
         }
 
         public static List<TrackingItem> LoadFromJsonFile()
         {
-            StreamReader stream = new StreamReader("c:/Tracking/FurnaceTracking.json", false);
-            string json = stream.ReadToEnd();
-            List<TrackingItem> list = JsonConvert.DeserializeObject<List<TrackingItem>>(json);
-            stream.Close();
-            return list;
+            using (StreamReader stream = new StreamReader("c:/Tracking/FurnaceTracking.json", false))
+            {
+                string json = stream.ReadToEnd();
+                return JsonConvert.DeserializeObject<List<TrackingItem>>(json);
+            }
         }
 
         /// <summary>
