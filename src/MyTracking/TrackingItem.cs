@@ -144,11 +144,10 @@ public delegate void TrackingUpdateHandler();
         {
             // Only the first 40960 bytes of this separate block are read.
             byte[] b = new byte[40960];
-            ShareMem.Read(ref b,0,40960, "FurnaceTrackingMap");
+            ShareMem.Read(ref b,0,b.Length, "FurnaceTrackingMap");
             String jsonstr = System.Text.Encoding.Default.GetString(b);
           
-            List<TrackingItem> trackinglist =  JsonConvert.DeserializeObject<List<TrackingItem>>(jsonstr);
-            return trackinglist;
+            return JsonConvert.DeserializeObject<List<TrackingItem>>(jsonstr);
         }
 
         public static List<TrackingItem> LoadFromMMF()
