@@ -283,8 +283,7 @@ public delegate void TrackingUpdateHandler();
         public static void Delete(string pieceid)
         {
             List<TrackingItem> trackinglist = GetTrackList();
-            int index = -1;
-            index = trackinglist.FindIndex(x => x.PIECE_ID == pieceid);
+            int index = trackinglist.FindIndex(x => x.PIECE_ID == pieceid);
                  if (index != -1)
                 {
                        trackinglist[index].PIECE_ID = "";
