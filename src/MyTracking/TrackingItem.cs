@@ -337,15 +337,14 @@ public delegate void TrackingUpdateHandler();
       
             List<TrackingItem> list = trackinglist.Where(x => x.TRK_AREA_N == furnaceno && x.Side == side).OrderBy(x => x.POSITION_N).ToList();
             int index = list.FindIndex(x => x.PIECE_ID == pieceid);
-            int Tacking_Area_N = temp.TRK_AREA_N;
             int Position_N1 = temp.POSITION_N;
             int Position_N2 = list[index + 1].POSITION_N;
 
 
             // Slots are looked up by area and position only, so positions are expected to be
             // unique within an area.
-            int Index1 = trackinglist.FindIndex(x => x.POSITION_N == Position_N1 && x.TRK_AREA_N == Tacking_Area_N);
-            int Index2 = trackinglist.FindIndex(x => x.POSITION_N == Position_N2 && x.TRK_AREA_N == Tacking_Area_N);
+            int Index1 = trackinglist.FindIndex(x => x.POSITION_N == Position_N1 && x.TRK_AREA_N == furnaceno);
+            int Index2 = trackinglist.FindIndex(x => x.POSITION_N == Position_N2 && x.TRK_AREA_N == furnaceno);
             Swap(Index1, Index2); 
         }
 
@@ -362,13 +361,12 @@ public delegate void TrackingUpdateHandler();
       
             List<TrackingItem> list = trackinglist.Where(x => x.TRK_AREA_N == furnaceno && x.Side == side).OrderBy(x => x.POSITION_N).ToList();
             int index = list.FindIndex(x => x.PIECE_ID == pieceid);
-            int Tacking_Area_N = list[index].TRK_AREA_N;
             int Position_N1 = list[index].POSITION_N;
             int Position_N2 = list[index - 1].POSITION_N;
 
 
-            int Index1 = trackinglist.FindIndex(x => x.POSITION_N == Position_N1 && x.TRK_AREA_N == Tacking_Area_N);
-            int Index2 = trackinglist.FindIndex(x => x.POSITION_N == Position_N2 && x.TRK_AREA_N == Tacking_Area_N);
+            int Index1 = trackinglist.FindIndex(x => x.POSITION_N == Position_N1 && x.TRK_AREA_N == furnaceno);
+            int Index2 = trackinglist.FindIndex(x => x.POSITION_N == Position_N2 && x.TRK_AREA_N == furnaceno);
             Swap(Index1, Index2);
         }
 
