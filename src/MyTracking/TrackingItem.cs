@@ -251,7 +251,7 @@ public delegate void TrackingUpdateHandler();
 
         private static string GetDbConnectionString(string connectionStringName)
         {
-            ConnectionStringSettings connectionStringSettings = ConfigurationManager.ConnectionStrings["OnLineDb_ConnectionString"];
+            ConnectionStringSettings connectionStringSettings = ConfigurationManager.ConnectionStrings[connectionStringName];
             if (connectionStringSettings == null) throw new System.InvalidOperationException(String.Format("The connection string {0} was not found in the web.config", connectionStringName));
             return connectionStringSettings.ConnectionString;
             
